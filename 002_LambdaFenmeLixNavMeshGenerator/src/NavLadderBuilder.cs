@@ -264,4 +264,35 @@ public static partial class NavLadderBuilder
         if (ladder.TopLeftArea == ladder.BottomArea) ladder.TopLeftArea = null;
         if (ladder.TopRightArea == ladder.BottomArea) ladder.TopRightArea = null;
     }
+
+    /// <summary>
+    /// The area a climber reaches by stepping from <paramref name="point"/> in
+    /// <paramref name="direction"/>: the first whose rectangle holds the step, in steps of 8 units
+    /// up to twice the ladder clearance, with its surface there within half a player's height of
+    /// the point. The closest in height wins among those at one step.
+    /// </summary>
+    static NavArea? FindAreaNear(List<NavArea> areas, Vector3 point, Vector3 direction)
+    {
+        for (var distance = 8f; distance <= MinLadderClearance * 2f; distance += 8f)
+        {
+            var probe = point + direction * distance;
+            NavArea? best = null;
+            var bestDelta = NavMeshBuilder.HalfHumanHeight;
+            foreach (var area in areas)
+            {
+                if (probe.X < area.NwCorner.X || probe.X > area.SeCorner.X
+                    || probe.Y < area.NwCorner.Y || probe.Y > area.SeCorner.Y)
+                    continue;
+                var delta = MathF.Abs(NavMeshBuilder.AreaZAt(area, probe.X, probe.Y) - point.Z);
+                if (delta <= bestDelta)
+                {
+                    bestDelta = delta;
+                    best = area;
+                }
+            }
+            if (best != null)
+                return best;
+        }
+        return null;
+    }
 }

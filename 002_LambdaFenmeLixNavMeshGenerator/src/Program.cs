@@ -139,7 +139,7 @@ class Program
             if (filterSeeds)
             {
                 var seeds = bsp.GetEntityOrigins()
-                    .Where(e => e.ClassName.StartsWith("info_player", StringComparison.Ordinal))
+                    .Where(e => e.Classname.StartsWith("info_player", StringComparison.Ordinal))
                     .Select(e => e.Origin)
                     .ToList();
                 // With no spawn points the filter would discard everything, so all areas are kept
