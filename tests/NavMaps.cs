@@ -36,5 +36,13 @@ public static class NavMaps
     /// <summary>Two slabs 16 units apart: a floor with no room to stand on it.</summary>
     public static BspBuilder NoFloor() => new BspBuilder().Box(0, 0, 0, 256, 256, 16).Box(0, 0, 32, 256, 256, 48);
 
-    public static BspBuilder Sample() => Room();
+    /// <summary>
+    /// The room with the stand-in box prop: a VPHYSICS static prop turned 45 degrees, a BBOX static
+    /// prop, a prop_physics, and a static prop whose model is nowhere.
+    /// </summary>
+    public static BspBuilder Sample() => Room()
+        .StaticProp("models/props/box.mdl", new Vector3(-300, 100, 0), new Vector3(0, 45, 0), 6)
+        .StaticProp("models/props/box.mdl", new Vector3(0, 300, 0), Vector3.Zero, 2)
+        .StaticProp("models/props/missing.mdl", new Vector3(-100, -100, 0), Vector3.Zero, 6)
+        .Entity("classname", "prop_physics", "model", "models/props/box.mdl", "origin", "300 -300 0", "angles", "0 0 0");
 }
