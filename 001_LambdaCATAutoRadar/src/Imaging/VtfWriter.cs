@@ -49,15 +49,13 @@ internal static class VtfWriter
 		writer.Write(0f);
 		writer.Write(0f);
 		writer.Write(new byte[4]);
-		writer.Write(1f);
-		writer.Write(1f);
-		writer.Write(1f);
 		writer.Write(0.5f);
 		writer.Write(0);
 		writer.Write((byte)1);
-		writer.Write(0);
-		writer.Write((byte)16);
-		writer.Write((byte)16);
+		// No low-resolution thumbnail (format -1, 0 x 0), so the pixels follow the header.
+		writer.Write(-1);
+		writer.Write((byte)0);
+		writer.Write((byte)0);
 		writer.Write((ushort)1);
 		writer.Write(new byte[15]);
 		writer.Write(image.Rgba);

@@ -141,7 +141,7 @@ internal sealed class OpenGlRadarRenderer : IDisposable
 			_blendShader.SetInt("gbuffer_height", 0);
 			_blendShader.SetFloat("saturation", 0.1f);
 			_blendShader.SetFloat("value", 0.5669f);
-			_blendShader.SetFloat("active", 0f);
+			_blendShader.SetFloat("is_active", 0f);
 
 			var isActive = false;
 			// Walks layers from last to first so the active layer is found partway through;
@@ -168,7 +168,7 @@ internal sealed class OpenGlRadarRenderer : IDisposable
 
 			// The active layer is drawn last, over the dimmed neighbours, with the active flag set
 			// so the blend shader treats it differently.
-			_blendShader.SetFloat("active", 1f);
+			_blendShader.SetFloat("is_active", 1f);
 			_blendShader.SetFloat("layer_min", active.Min);
 			_blendShader.SetFloat("layer_max", active.Max);
 			layerFramebuffers[index].BindColor(1);
@@ -215,11 +215,11 @@ internal sealed class OpenGlRadarRenderer : IDisposable
 			top: _config.ViewOrigin.Y,
 			zNear: 0f,
 			zFar: MathF.Abs(layer.Max - layer.Min));
-		// The camera sits at the layer's top height and looks down the GL Y axis. Height is
-		// negated because the view looks toward -Y, with GL Z as up on screen.
+		// The camera sits at the layer's top height and looks down the GL Y axis (height), with
+		// GL Z as up on screen, so depth runs from the layer top down to its bottom.
 		Matrix4 view = Matrix4.LookAt(
-			new Vector3(0f, -layer.Max, 0f),
-			new Vector3(0f, -layer.Max - 1f, 0f),
+			new Vector3(0f, layer.Max, 0f),
+			new Vector3(0f, layer.Max - 1f, 0f),
 			Vector3.UnitZ);
 
 		_gbuffer.Bind();
