@@ -12,10 +12,12 @@ public class RadarTests
 
     /// <summary>Runs AutoRadar on the map in a fresh game folder, at 128 x 128 unless the arguments say otherwise.</summary>
     public static (int Code, string Out, string Err, string Game) Radar(VmfBuilder map, params string[] args)
+        => RadarIn(Directory.CreateDirectory(Path.Combine(Run.TempDir(), "game")).FullName, map, args);
+
+    /// <summary>Runs AutoRadar on the map, written beside the given game folder.</summary>
+    public static (int Code, string Out, string Err, string Game) RadarIn(string game, VmfBuilder map, params string[] args)
     {
-        var dir = Run.TempDir();
-        var game = Directory.CreateDirectory(Path.Combine(dir, "game")).FullName;
-        var vmf = map.Write(Path.Combine(dir, "de_test.vmf"));
+        var vmf = map.Write(Path.Combine(Path.GetDirectoryName(game)!, "de_test.vmf"));
         var (code, output, error) = Run.Program("Lambda.CAT.AutoRadar", ["-m", vmf, "-g", game, "-w", "128", "-h", "128", .. args]);
         return (code, output, error, game);
     }

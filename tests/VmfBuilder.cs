@@ -21,12 +21,17 @@ public sealed class VmfBuilder
         return this;
     }
 
-    /// <summary>An entity: key/value pairs, then any brushes as (x0, y0, z0, x1, y1, z1).</summary>
+    /// <summary>
+    /// An entity: key/value pairs (a "visgroup" key puts it in that visgroup), then any brushes as
+    /// (x0, y0, z0, x1, y1, z1).
+    /// </summary>
     public VmfBuilder Entity(string[] keyValues, params float[][] boxes)
     {
         _entities.Append("entity\n{\n").Append($"\t\"id\" \"{_id++}\"\n");
         for (var i = 0; i + 1 < keyValues.Length; i += 2)
-            _entities.Append($"\t\"{keyValues[i]}\" \"{keyValues[i + 1]}\"\n");
+            _entities.Append(keyValues[i] == "visgroup"
+                ? $"\teditor\n\t{{\n\t\t\"visgroupid\" \"{VisgroupId(keyValues[i + 1])}\"\n\t}}\n"
+                : $"\t\"{keyValues[i]}\" \"{keyValues[i + 1]}\"\n");
         foreach (var b in boxes)
             _entities.Append(Solid(b[0], b[1], b[2], b[3], b[4], b[5], []));
         _entities.Append("}\n");
@@ -59,11 +64,14 @@ public sealed class VmfBuilder
             solid.Append($"\t\tside\n\t\t{{\n\t\t\t\"id\" \"{_id++}\"\n\t\t\t\"plane\" \"{string.Join(" ", face.Select(Corner))}\"\n\t\t\t\"material\" \"DEV/DEV_MEASUREGENERIC01\"\n\t\t}}\n");
         solid.Append("\t\teditor\n\t\t{\n");
         foreach (var name in visgroups)
-        {
-            if (!_visgroups.Contains(name))
-                _visgroups.Add(name);
-            solid.Append($"\t\t\t\"visgroupid\" \"{_visgroups.IndexOf(name) + 1}\"\n");
-        }
+            solid.Append($"\t\t\t\"visgroupid\" \"{VisgroupId(name)}\"\n");
         return solid.Append("\t\t}\n\t}\n").ToString();
+    }
+
+    private int VisgroupId(string name)
+    {
+        if (!_visgroups.Contains(name))
+            _visgroups.Add(name);
+        return _visgroups.IndexOf(name) + 1;
     }
 }

@@ -138,14 +138,15 @@ internal sealed class TarConfig
             return;
         }
 
-        // N dividers give N+1 layers. The outermost layers use ±10000 as their open ends.
-        Layers.Add(new RadarLayer(divisions[0], 10000));
+        // N dividers give N+1 layers, bottom first, each as (Max, Min). The outermost layers use
+        // ±10000 as their open ends.
+        Layers.Add(new RadarLayer(divisions[0], -10000));
         for (var i = 0; i < divisions.Count - 1; i++)
         {
             Layers.Add(new RadarLayer(divisions[i + 1], divisions[i]));
         }
 
-        Layers.Add(new RadarLayer(-10000, divisions[^1]));
+        Layers.Add(new RadarLayer(10000, divisions[^1]));
     }
 
     private static string Get(Entity ent, string key, string fallback) => ent.KeyValues.GetValueOrDefault(key, fallback);

@@ -113,9 +113,8 @@ internal sealed class OpenGlRadarRenderer : IDisposable
 		var layerID = 0;
 		foreach (RadarLayer layer in _config.Layers)
 		{
-			// Each layer target is created at output size, not supersampled size, although
-			// RenderConfig draws at the supersampled size.
-			GlFrameBuffer framebuffer = new(_width, _height);
+			// Each layer target is supersampled like the buffers RenderConfig draws from.
+			GlFrameBuffer framebuffer = new(_width * _sampleScale, _height * _sampleScale);
 			RenderConfig(layer, framebuffer);
 			layerFramebuffers.Add(framebuffer);
 			layerID += 1;
@@ -197,11 +196,40 @@ internal sealed class OpenGlRadarRenderer : IDisposable
 		{
 			throw new InvalidOperationException("No radar layers were rendered.");
 		}
+		radar = Resolve(radar);
 		RadarImage image = ReadFramebuffer(radar.Framebuffer, _width, _height);
 		RadarImage playspace = ReadMask(_maskPlayspace);
 		RadarImage objectives = ReadMask(_maskObjectives);
 		return new RadarRenderOutput(image, playspace, objectives);
     }
+
+	/// <summary>
+	/// Brings the last stage to output size through the shader the sampling names: FXAA at 1x,
+	/// the MSAA shader scaling a supersampled image down; with no antialiasing it is kept as it is.
+	/// </summary>
+	private GlFrameBuffer Resolve(GlFrameBuffer stage)
+	{
+		GlShader? shader = _config.Sampling switch
+		{
+			SamplingMode.None => null,
+			SamplingMode.Fxaa => _fxaaShader,
+			_ => _msaaShader
+		};
+		if (shader == null)
+		{
+			return stage;
+		}
+
+		GlFrameBuffer output = new(_width, _height);
+		output.Bind();
+		ClearColor(0f, 0f, 0f, 0f);
+		shader.Use();
+		stage.BindColor(0);
+		shader.SetInt("tex_layer", 0);
+		shader.SetInt("mssascale", _sampleScale);
+		_screenQuad.Draw();
+		return output;
+	}
 
 	private void RenderConfig(RadarLayer layer, GlFrameBuffer? drawTarget)
 	{
