@@ -1,5 +1,6 @@
 using System.Numerics;
 using System.Text;
+using static Lambda.Tests.GameBuilder;
 
 namespace Lambda.Tests;
 
@@ -74,10 +75,10 @@ public sealed class BspBuilder
     public byte[] Build()
     {
         var lumps = new byte[64][];
-        lumps[1] = Lump(w => { foreach (var (n, d) in _planes) { Vec(w, n); w.Write(d); w.Write(0); } });
-        lumps[3] = Lump(w => { foreach (var v in _vertexes) Vec(w, v); });
+        lumps[1] = Bytes(w => { foreach (var (n, d) in _planes) { Vec(w, n); w.Write(d); w.Write(0); } });
+        lumps[3] = Bytes(w => { foreach (var v in _vertexes) Vec(w, v); });
         lumps[6] = new byte[72];
-        lumps[7] = Lump(w =>
+        lumps[7] = Bytes(w =>
         {
             foreach (var (plane, firstEdge, disp) in _faces)
             {
@@ -85,7 +86,7 @@ public sealed class BspBuilder
                 w.Write((short)0); w.Write((short)disp); w.Write(new byte[42]);
             }
         });
-        lumps[12] = Lump(w =>
+        lumps[12] = Bytes(w =>
         {
             // Edge 0 is unused, as in a compiled map; edge k + 1 joins surfedge vertex k to the next of its face.
             w.Write(0);
@@ -95,20 +96,20 @@ public sealed class BspBuilder
                 w.Write((ushort)_surfEdges[k - k % 4 + (k + 1) % 4]);
             }
         });
-        lumps[13] = Lump(w => { for (var k = 0; k < _surfEdges.Count; k++) w.Write(k + 1); });
-        lumps[14] = Lump(w => { Vec(w, new Vector3(-16384)); Vec(w, new Vector3(16384)); Vec(w, Vector3.Zero); w.Write(0); w.Write(0); w.Write(0); });
-        lumps[5] = Lump(w => { w.Write(0); w.Write(-1); w.Write(-2); w.Write(new byte[20]); });
-        lumps[10] = Lump(w =>
+        lumps[13] = Bytes(w => { for (var k = 0; k < _surfEdges.Count; k++) w.Write(k + 1); });
+        lumps[14] = Bytes(w => { Vec(w, new Vector3(-16384)); Vec(w, new Vector3(16384)); Vec(w, Vector3.Zero); w.Write(0); w.Write(0); w.Write(0); });
+        lumps[5] = Bytes(w => { w.Write(0); w.Write(-1); w.Write(-2); w.Write(new byte[20]); });
+        lumps[10] = Bytes(w =>
         {
             foreach (var count in new[] { _brushes.Count, 0 })
             {
                 w.Write(new byte[24]); w.Write((ushort)0); w.Write((ushort)count); w.Write(new byte[4]);
             }
         });
-        lumps[17] = Lump(w => { for (var b = 0; b < _brushes.Count; b++) w.Write((ushort)b); });
-        lumps[18] = Lump(w => { foreach (var (first, num, contents) in _brushes) { w.Write(first); w.Write(num); w.Write(contents); } });
-        lumps[19] = Lump(w => { foreach (var plane in _brushSides) { w.Write((ushort)plane); w.Write((short)0); w.Write((short)-1); w.Write((short)0); } });
-        lumps[26] = Lump(w =>
+        lumps[17] = Bytes(w => { for (var b = 0; b < _brushes.Count; b++) w.Write((ushort)b); });
+        lumps[18] = Bytes(w => { foreach (var (first, num, contents) in _brushes) { w.Write(first); w.Write(num); w.Write(contents); } });
+        lumps[19] = Bytes(w => { foreach (var plane in _brushSides) { w.Write((ushort)plane); w.Write((short)0); w.Write((short)-1); w.Write((short)0); } });
+        lumps[26] = Bytes(w =>
         {
             foreach (var (start, vertStart, power, face) in _dispInfos)
             {
@@ -116,7 +117,7 @@ public sealed class BspBuilder
                 w.Write((ushort)face); w.Write(new byte[138]);
             }
         });
-        lumps[33] = Lump(w => { foreach (var (v, d) in _dispVerts) { Vec(w, v); w.Write(d); w.Write(0f); } });
+        lumps[33] = Bytes(w => { foreach (var (v, d) in _dispVerts) { Vec(w, v); w.Write(d); w.Write(0f); } });
         lumps[0] = Encoding.ASCII.GetBytes(_entities + "\0");
 
         const int headerSize = 8 + 64 * 16 + 4;
@@ -158,9 +159,9 @@ public sealed class BspBuilder
     private byte[] GameLump(int offset)
     {
         if (_staticProps.Count == 0)
-            return Lump(w => w.Write(0));
+            return Bytes(w => w.Write(0));
         var models = _staticProps.Select(p => p.Model).Distinct().ToList();
-        var sprp = Lump(w =>
+        var sprp = Bytes(w =>
         {
             w.Write(models.Count);
             foreach (var model in models)
@@ -179,25 +180,11 @@ public sealed class BspBuilder
                 w.Write((ushort)0); w.Write((ushort)0);
             }
         });
-        return Lump(w =>
+        return Bytes(w =>
         {
             w.Write(1);
             w.Write(0x73707270); w.Write((ushort)0); w.Write((ushort)6); w.Write(offset + 20); w.Write(sprp.Length);
             w.Write(sprp);
         });
-    }
-
-    private static byte[] Lump(Action<BinaryWriter> write)
-    {
-        using var stream = new MemoryStream();
-        using var writer = new BinaryWriter(stream);
-        write(writer);
-        writer.Flush();
-        return stream.ToArray();
-    }
-
-    private static void Vec(BinaryWriter w, Vector3 v)
-    {
-        w.Write(v.X); w.Write(v.Y); w.Write(v.Z);
     }
 }

@@ -141,7 +141,7 @@ public static class GameBuilder
         w.Write(Encoding.ASCII.GetBytes(s)); w.Write((byte)0);
     }
 
-    private static byte[] Bytes(Action<BinaryWriter> write)
+    public static byte[] Bytes(Action<BinaryWriter> write)
     {
         using var stream = new MemoryStream();
         using var writer = new BinaryWriter(stream);
@@ -150,7 +150,7 @@ public static class GameBuilder
         return stream.ToArray();
     }
 
-    private static void Vec(BinaryWriter w, Vector3 v)
+    public static void Vec(BinaryWriter w, Vector3 v)
     {
         w.Write(v.X); w.Write(v.Y); w.Write(v.Z);
     }

@@ -20,13 +20,16 @@ public class NavGeneratorTests
     [InlineData(1, "--step must be a number between 5 and 200.", "MAP", "--step", "201")]
     [InlineData(1, "File not found:", "missing.bsp")]
     [InlineData(1, "Error: Not a VBSP file", "NOTBSP")]
+    [InlineData(1, "Error: Lump 1 (offset", "TRUNCATED")]
     public void UsageAndErrors(int code, string message, params string[] args)
     {
         var dir = Run.TempDir();
         var map = NavMaps.Room().Write(Path.Combine(dir, "room.bsp"));
         var notBsp = Path.Combine(dir, "text.bsp");
         File.WriteAllText(notBsp, "this is not a map");
-        var result = Run.Nav(args.Select(a => a switch { "MAP" => map, "NOTBSP" => notBsp, "missing.bsp" => Path.Combine(dir, a), _ => a }).ToArray());
+        var truncated = Path.Combine(dir, "short.bsp");
+        File.WriteAllBytes(truncated, File.ReadAllBytes(map)[..1100]);
+        var result = Run.Nav(args.Select(a => a switch { "MAP" => map, "NOTBSP" => notBsp, "TRUNCATED" => truncated, "missing.bsp" => Path.Combine(dir, a), _ => a }).ToArray());
         Assert.Equal(code, result.Code);
         Assert.Contains(message, result.Out + result.Err);
         if (message.StartsWith("Unknown"))

@@ -62,16 +62,17 @@ public class PropTests
     [Fact]
     public void MountCfgMountsExternalContent()
     {
-        // The game folder holds only cfg/mount.cfg; the VPK sits in a folder outside it.
+        // The game folder holds cfg/mount.cfg, which mounts a folder outside it with the VPK, and a
+        // gameinfo.txt whose search path names a copy of that VPK under another name elsewhere.
         var root = Run.TempDir();
-        var external = Directory.CreateDirectory(Path.Combine(root, "external")).FullName;
-        foreach (var part in new[] { "pak01_dir.vpk", "pak01_000.vpk" })
-            File.Copy(Path.Combine(Run.Root, "stubs/game/csgo", part), Path.Combine(external, part));
-        var game = Directory.CreateDirectory(Path.Combine(root, "game", "cfg")).Parent!.FullName;
-        File.WriteAllText(Path.Combine(game, "cfg", "mount.cfg"), $"\"mountcfg\"\n{{\n\t\"csgo\"\t\"{external}\"\n}}\n");
+        var game = Run.MountedGame(root);
+        var other = Directory.CreateDirectory(Path.Combine(root, "other")).FullName;
+        File.Copy(Path.Combine(root, "external", "pak01_dir.vpk"), Path.Combine(other, "pak02_dir.vpk"));
+        File.Copy(Path.Combine(root, "external", "pak01_000.vpk"), Path.Combine(other, "pak02_000.vpk"));
+        File.WriteAllText(Path.Combine(game, "gameinfo.txt"), $"GameInfo\n{{\n\tFileSystem\n\t{{\n\t\tSearchPaths\n\t\t{{\n\t\t\tGame\t\"{other}/pak02.vpk\"\n\t\t}}\n\t}}\n}}\n");
 
-        Assert.StartsWith("1 VPKs mounted, 1 external mounts, 2 models indexed", Run.Nav("__phytest", game, "models/props/box.mdl").Out);
-        Assert.Contains("3 solid props -> 36 collision triangles (1 VPKs mounted)", Run.Nav(SampleCopy(), "--game", game).Out);
+        Assert.StartsWith("2 VPKs mounted, 1 external mounts, 2 models indexed", Run.Nav("__phytest", game, "models/props/box.mdl").Out);
+        Assert.Contains("3 solid props -> 36 collision triangles (2 VPKs mounted)", Run.Nav(SampleCopy(), "--game", game).Out);
     }
 
     [Fact]

@@ -189,12 +189,7 @@ public class RadarJobTests
     public void PropsAreDrawnFromTheMountedVpk()
     {
         // The VPK is outside the game folder, mounted through cfg/mount.cfg.
-        var root = Run.TempDir();
-        var external = Directory.CreateDirectory(Path.Combine(root, "external")).FullName;
-        foreach (var part in new[] { "pak01_dir.vpk", "pak01_000.vpk" })
-            File.Copy(Path.Combine(Run.Root, "stubs/game/csgo", part), Path.Combine(external, part));
-        var game = Directory.CreateDirectory(Path.Combine(root, "game", "cfg")).Parent!.FullName;
-        File.WriteAllText(Path.Combine(game, "cfg", "mount.cfg"), $"\"mountcfg\"\n{{\n\t\"csgo\"\t\"{external}\"\n}}\n");
+        var game = Run.MountedGame(Run.TempDir());
 
         // The 40-unit box, scaled to 80 and turned 45 degrees: a diamond reaching 56 units along the axes.
         var map = RadarMaps.Layout()
@@ -223,11 +218,13 @@ public class RadarJobTests
         var textures = Directory.CreateDirectory(Path.Combine(root, "game", "extra", "textures", "gradients")).Parent!.FullName;
         File.WriteAllText(Path.Combine(game, "gameinfo.txt"), "\"GameInfo\"\n{\n\tFileSystem\n\t{\n\t\tSearchPaths\n\t\t{\n\t\t\tGame\t|gameinfo_path|extra\n\t\t}\n\t}\n}\n");
         new RadarImage(1, 1, [255, 0, 0, 255]).WritePng(Path.Combine(textures, "red.png"));
+        File.Copy(Path.Combine(Run.Root, "stubs/game/csgo/pak01_dir.vpk"), Path.Combine(game, "pak01_dir.vpk"));
         new RadarImage(2, 1, [0, 0, 255, 255, 0, 0, 255, 255]).WritePng(Path.Combine(textures, "gradients", "gradientmap_1.png"));
 
         var (code, output, _, _) = RadarIn(game, RadarMaps.Layout().Entity("classname", "tar_config", "background", "red.png", "colorScheme", "1"));
         Assert.Equal(0, code);
         Assert.Contains("search paths: 2", output);
+        Assert.Contains("VPK archives: 1", output);
         var image = Png(Materials(game, "de_test.png"));
         Assert.Equal([255, 0, 0, 255], Pixel(image, 4, 4));
         Assert.Equal([0, 0], Pixel(image, 40, 90)[..2]);

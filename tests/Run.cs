@@ -50,6 +50,20 @@ public static class Run
         Assert.Equal(content, File.ReadAllBytes(path));
     }
 
+    /// <summary>
+    /// A game folder in a fresh folder that holds only cfg/mount.cfg, which mounts a folder beside
+    /// it holding the stand-in VPK.
+    /// </summary>
+    public static string MountedGame(string root)
+    {
+        var external = Directory.CreateDirectory(Path.Combine(root, "external")).FullName;
+        foreach (var part in new[] { "pak01_dir.vpk", "pak01_000.vpk" })
+            File.Copy(Path.Combine(Root, "stubs/game/csgo", part), Path.Combine(external, part));
+        var game = Directory.CreateDirectory(Path.Combine(root, "game", "cfg")).Parent!.FullName;
+        File.WriteAllText(Path.Combine(game, "cfg", "mount.cfg"), $"\"mountcfg\"\n{{\n\t\"csgo\"\t\"{external}\"\n}}\n");
+        return game;
+    }
+
     /// <summary>A fresh empty folder under the system temp folder.</summary>
     public static string TempDir()
     {
