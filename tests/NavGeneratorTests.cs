@@ -39,9 +39,8 @@ public class NavGeneratorTests
     [Fact]
     public void GeneratesNavAndJsonBesideTheMap()
     {
-        var dir = Run.TempDir();
-        var map = Path.Combine(dir, "de_sample.bsp");
-        File.Copy(Path.Combine(Run.Root, SamplePath), map);
+        var map = Run.SampleMapCopy();
+        var dir = Path.GetDirectoryName(map)!;
 
         var result = Run.Nav(map);
 

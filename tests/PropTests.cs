@@ -15,17 +15,10 @@ public class PropTests
         Run.Stub("stubs/game/csgo/pak01_000.vpk", archive);
     }
 
-    private static string SampleCopy()
-    {
-        var map = Path.Combine(Run.TempDir(), "de_sample.bsp");
-        File.Copy(Path.Combine(Run.Root, "stubs/game/csgo/maps/de_sample.bsp"), map);
-        return map;
-    }
-
     [Fact]
     public void GamePropsBlockTheMesh()
     {
-        var map = SampleCopy();
+        var map = Run.SampleMapCopy();
         var result = Run.Nav(map, "--game", Path.Combine(Run.Root, "stubs/game"));
 
         Assert.Equal(0, result.Code);
@@ -51,7 +44,7 @@ public class PropTests
     [Fact]
     public void WithoutGameThePropsAreIgnored()
     {
-        var map = SampleCopy();
+        var map = Run.SampleMapCopy();
         var result = Run.Nav(map);
         Assert.Contains("note: 4 solid props ignored; pass --game <dir> to include their collision", result.Out);
         var nav = NavReader.Read(Path.ChangeExtension(map, ".nav"));
@@ -72,7 +65,7 @@ public class PropTests
         File.WriteAllText(Path.Combine(game, "gameinfo.txt"), $"GameInfo\n{{\n\tFileSystem\n\t{{\n\t\tSearchPaths\n\t\t{{\n\t\t\tGame\t\"{other}/pak02.vpk\"\n\t\t}}\n\t}}\n}}\n");
 
         Assert.StartsWith("2 VPKs mounted, 1 external mounts, 2 models indexed", Run.Nav("__phytest", game, "models/props/box.mdl").Out);
-        Assert.Contains("3 solid props -> 36 collision triangles (2 VPKs mounted)", Run.Nav(SampleCopy(), "--game", game).Out);
+        Assert.Contains("3 solid props -> 36 collision triangles (2 VPKs mounted)", Run.Nav(Run.SampleMapCopy(), "--game", game).Out);
     }
 
     [Fact]

@@ -64,6 +64,14 @@ public static class Run
         return game;
     }
 
+    /// <summary>A copy of the sample map, alone in a fresh folder.</summary>
+    public static string SampleMapCopy()
+    {
+        var map = Path.Combine(TempDir(), "de_sample.bsp");
+        File.Copy(Path.Combine(Root, "stubs/game/csgo/maps/de_sample.bsp"), map);
+        return map;
+    }
+
     /// <summary>A fresh empty folder under the system temp folder.</summary>
     public static string TempDir()
     {

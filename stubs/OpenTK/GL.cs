@@ -74,16 +74,13 @@ public static unsafe class GL
     public static void ActiveTexture(TextureUnit unit) => Api.ActiveTexture(E(unit));
     public static void TexParameter(TextureTarget target, TextureParameterName name, int value) => Api.TexParameter(E(target), E(name), value);
 
-    public static void TexImage2D(TextureTarget target, int level, PixelInternalFormat internalFormat, int width, int height, int border,
-        PixelFormat format, PixelType type, IntPtr pixels)
-        => Api.TexImage2D(E(target), level, (int)internalFormat, (uint)width, (uint)height, border, E(format), E(type), (void*)pixels);
-
+    /// <summary>Null pixels leave the texture's contents undefined.</summary>
     public static void TexImage2D<T>(TextureTarget target, int level, PixelInternalFormat internalFormat, int width, int height, int border,
-        PixelFormat format, PixelType type, T[] pixels) where T : unmanaged
+        PixelFormat format, PixelType type, T[]? pixels) where T : unmanaged
     {
         Api.PixelStore(GLEnum.UnpackAlignment, 1);
         fixed (T* data = pixels)
-            TexImage2D(target, level, internalFormat, width, height, border, format, type, (IntPtr)data);
+            Api.TexImage2D(E(target), level, (int)internalFormat, (uint)width, (uint)height, border, E(format), E(type), data);
     }
 
     public static int GenFramebuffer() => (int)Api.GenFramebuffer();

@@ -5,7 +5,7 @@ namespace Lambda.CAT.AutoRadar.Rendering;
 /// <summary>A framebuffer of colour textures, with or without a depth buffer, all of one size.</summary>
 internal abstract class GlTargets
 {
-	private readonly int[] _textures;
+	private readonly GlTexture[] _textures;
 
 	public int Framebuffer { get; }
 	public int Width { get; }
@@ -17,18 +17,13 @@ internal abstract class GlTargets
 		Height = height;
 		Framebuffer = GL.GenFramebuffer();
 		GL.BindFramebuffer(FramebufferTarget.Framebuffer, Framebuffer);
-		_textures = new int[layers.Length];
+		_textures = new GlTexture[layers.Length];
 		var attachments = new DrawBuffersEnum[layers.Length];
 		for (var i = 0; i < layers.Length; i++)
 		{
-			_textures[i] = GL.GenTexture();
-			GL.BindTexture(TextureTarget.Texture2D, _textures[i]);
-			GL.TexImage2D(TextureTarget.Texture2D, 0, layers[i].Internal, width, height, 0, layers[i].Format, layers[i].Type, IntPtr.Zero);
-			GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMinFilter, (int)TextureMinFilter.Nearest);
-			GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMagFilter, (int)TextureMagFilter.Nearest);
-			GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureWrapS, (int)TextureWrapMode.ClampToEdge);
-			GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureWrapT, (int)TextureWrapMode.ClampToEdge);
-			GL.FramebufferTexture2D(FramebufferTarget.Framebuffer, FramebufferAttachment.ColorAttachment0 + i, TextureTarget.Texture2D, _textures[i], 0);
+			_textures[i] = GlTexture.Create<byte>(width, height, layers[i].Internal, layers[i].Format, layers[i].Type, null,
+				TextureMinFilter.Nearest, TextureWrapMode.ClampToEdge);
+			GL.FramebufferTexture2D(FramebufferTarget.Framebuffer, FramebufferAttachment.ColorAttachment0 + i, TextureTarget.Texture2D, _textures[i].Id, 0);
 			attachments[i] = DrawBuffersEnum.ColorAttachment0 + i;
 		}
 		GL.DrawBuffers(attachments.Length, attachments);
@@ -53,11 +48,7 @@ internal abstract class GlTargets
 		GL.Viewport(0, 0, Width, Height);
 	}
 
-	protected void BindTexture(int layer, int unit)
-	{
-		GL.ActiveTexture(TextureUnit.Texture0 + unit);
-		GL.BindTexture(TextureTarget.Texture2D, _textures[layer]);
-	}
+	protected void BindTexture(int layer, int unit) => _textures[layer].Bind(unit);
 }
 
 /// <summary>World position, normal, the Info bits (as a float) and each mesh's origin.</summary>

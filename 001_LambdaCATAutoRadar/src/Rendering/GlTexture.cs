@@ -7,12 +7,12 @@ namespace Lambda.CAT.AutoRadar.Rendering;
 
 internal sealed class GlTexture
 {
-	private readonly int _texture;
-
 	private GlTexture(int texture)
 	{
-		_texture = texture;
+		Id = texture;
 	}
+
+	public int Id { get; }
 
 	/// <summary>
 	/// Reads a PNG from the folder beside the program, else through the mounted game files. A
@@ -47,10 +47,11 @@ internal sealed class GlTexture
 	public void Bind(int unit)
 	{
 		GL.ActiveTexture(TextureUnit.Texture0 + unit);
-		GL.BindTexture(TextureTarget.Texture2D, _texture);
+		GL.BindTexture(TextureTarget.Texture2D, Id);
 	}
 
-	private static GlTexture Create<T>(int width, int height, PixelInternalFormat internalFormat, PixelFormat format, PixelType type, T[] data,
+	/// <summary>A texture of the given format; with no data its contents are left undefined, for a render target.</summary>
+	public static GlTexture Create<T>(int width, int height, PixelInternalFormat internalFormat, PixelFormat format, PixelType type, T[]? data,
 		TextureMinFilter filter, TextureWrapMode wrap) where T : unmanaged
 	{
 		int texture = GL.GenTexture();
