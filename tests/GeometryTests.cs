@@ -10,22 +10,23 @@ public class GeometryTests
     [Fact]
     public void CollisionTracesMeetBrushesAndTriangles()
     {
-        // A floor slab, a ceiling slab 100 above it, a ladder brush that stops nothing, and a flat
-        // displacement at z 50 standing apart.
+        // A floor slab and a second one touching it at x 256, a ceiling slab 100 above, a ladder
+        // brush that stops nothing, and a flat displacement at z 50 standing apart.
         var path = new BspBuilder()
-            .Box(0, 0, -16, 256, 256, 0).Box(0, 0, 100, 256, 256, 116)
+            .Box(0, 0, -16, 256, 256, 0).Box(256, 0, -16, 300, 256, 0).Box(0, 0, 100, 256, 256, 116)
             .Box(300, 0, 0, 316, 256, 128, BspBuilder.Ladder)
             .Displacement(400, 0, 528, 128, 50, (i, j) => 0)
             .Write(Path.Combine(Run.TempDir(), "c.bsp"));
         var world = new BspCollision(BspFile.Load(path));
-        Assert.Equal((2, 32), (world.BrushCount, world.DisplacementTriCount));
+        Assert.Equal((3, 32), (world.BrushCount, world.DisplacementTriCount));
         Assert.Equal((new Vector3(0, 0, -16), new Vector3(528, 256, 116)), (world.WorldMins, world.WorldMaxs));
 
         // Each trace stops at the first surface, its normal facing the start; one that starts inside
-        // a brush stops where it starts.
+        // a brush stops where it starts, and one along the face two brushes share meets their top.
         Assert.Equal(new VerticalHit(true, 0, Vector3.UnitZ), world.CastVertical(128, 128, 90, -50));
         Assert.Equal(new VerticalHit(true, 100, -Vector3.UnitZ), world.CastVertical(128, 128, 10, 200));
         Assert.Equal(new VerticalHit(true, -8, Vector3.UnitZ), world.CastVertical(128, 128, -8, -50));
+        Assert.Equal(new VerticalHit(true, 0, Vector3.UnitZ), world.CastVertical(256, 128, 90, -50));
         Assert.Equal(new VerticalHit(true, 50, Vector3.UnitZ), world.CastVertical(464, 64, 90, -50));
         var below = world.CastVertical(464, 64, 0, 90);
         Assert.Equal((50f, -1f), (MathF.Round(below.Z, 3), below.Normal.Z));

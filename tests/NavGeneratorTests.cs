@@ -158,10 +158,11 @@ public class NavGeneratorTests
         var dir = Run.TempDir();
         Assert.Equal(0, Run.Nav(NavMaps.Room().Write(Path.Combine(dir, "room.bsp")), "--no-seed-filter").Code);
         var nav = NavReader.Read(Path.Combine(dir, "room.nav"));
-        var floor = nav.Areas.First(a => a.Nw.X <= 0 && a.Se.X >= 0 && a.Nw.Y <= -300 && a.Se.Y >= -300 && a.Nw.Z == 0);
+        var floor = nav.Areas.First(a => a.Se.X <= -100 && a.Nw.Z == 0);
         var platform = nav.Areas.Where(a => a.Nw.Z == 128 && a.Se.Z == 128 && a.Nw.X >= 128 && a.Se.X <= 384).ToList();
         Assert.NotEmpty(platform);
-        // The platform is walked to from the floor over the ramp alone, with the ladders taken out.
+        // The platform is walked to from the floor's west brush, across the seam at x 0 and over the
+        // ramp alone, with the ladders taken out.
         var walkOnly = new NavReader { Areas = nav.Areas.Select(a => a with { Ladders = [[], []] }).ToList() };
         Assert.Contains(platform[0].Id, walkOnly.ReachableFrom(floor.Id));
         Assert.Contains(nav.Areas, a => a.Se.Z > a.Nw.Z + 100 && a.Nw.X >= 128 && a.Se.X <= 256);

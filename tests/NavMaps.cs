@@ -6,13 +6,13 @@ namespace Lambda.Tests;
 public static class NavMaps
 {
     /// <summary>
-    /// A walled room with a platform reached by a ramp, a ladder brush on its east side and a
+    /// A walled room, its floor two brushes meeting at x 0, with a platform reached by a ramp, a ladder brush on its east side and a
     /// func_useableladder on its south side, a displacement patch, spawns, and a sealed box outside.
     /// </summary>
     public static BspBuilder Room(bool spawns = true)
     {
         var map = new BspBuilder()
-            .Box(-512, -512, -16, 512, 512, 0)
+            .Box(-512, -512, -16, 0, 512, 0).Box(0, -512, -16, 512, 512, 0)
             .Box(-528, -528, -16, -512, 528, 256).Box(512, -528, -16, 528, 528, 256)
             .Box(-512, -528, -16, 512, -512, 256).Box(-512, 512, -16, 512, 528, 256)
             .Box(128, 128, 0, 384, 384, 128)

@@ -63,7 +63,7 @@ public sealed class BspCollision
     /// <summary>
     /// Traces the vertical line at (x, y) from <paramref name="fromZ"/> toward
     /// <paramref name="toZ"/> and returns the first surface met, its normal facing the start. A
-    /// start inside a brush is a hit at the start.
+    /// start inside a brush is a hit at the start; a line along a brush's side face meets that brush.
     /// </summary>
     public VerticalHit CastVertical(float x, float y, float fromZ, float toZ)
     {
@@ -73,7 +73,7 @@ public sealed class BspCollision
         var bestFraction = float.MaxValue;
         foreach (var brush in Candidates(_brushCells, ref _brushStamp, _brushes.Count, x, y, x, y))
         {
-            if (ClipToBrush(_brushes[brush], start, end, out var fraction, out var normal) && fraction < bestFraction)
+            if (ClipToBrush(_brushes[brush], start, end, Epsilon, out var fraction, out var normal) && fraction < bestFraction)
             {
                 bestFraction = fraction;
                 best = new VerticalHit(true, fromZ + (toZ - fromZ) * fraction, normal);
@@ -107,7 +107,7 @@ public sealed class BspCollision
         float minX = MathF.Min(a.X, b.X), minY = MathF.Min(a.Y, b.Y);
         float maxX = MathF.Max(a.X, b.X), maxY = MathF.Max(a.Y, b.Y);
         foreach (var index in Candidates(_brushCells, ref _brushStamp, _brushes.Count, minX, minY, maxX, maxY))
-            if (ClipToBrush(_brushes[index], a, b, out _, out _))
+            if (ClipToBrush(_brushes[index], a, b, -Epsilon, out _, out _))
                 return true;
         foreach (var index in Candidates(_triangleCells, ref _triangleStamp, _triangles.Count, minX, minY, maxX, maxY))
             if (IntersectTriangle(_triangles[index], a, b, out _))
@@ -117,10 +117,11 @@ public sealed class BspCollision
 
     /// <summary>
     /// Clips the segment against the brush's planes. Succeeds when some stretch of it lies inside;
-    /// the fraction and normal are those of the plane it enters through, or 0 and the reversed
-    /// direction when it starts inside.
+    /// it is outside a plane it stays more than <paramref name="outside"/> in front of, so -Epsilon
+    /// keeps a segment along a face out and Epsilon lets it in. The fraction and normal are those
+    /// of the plane it enters through, or 0 and the reversed direction when it starts inside.
     /// </summary>
-    private static bool ClipToBrush(ConvexBrush brush, Vector3 start, Vector3 end, out float fraction, out Vector3 normal)
+    private static bool ClipToBrush(ConvexBrush brush, Vector3 start, Vector3 end, float outside, out float fraction, out Vector3 normal)
     {
         fraction = 0f;
         normal = Vector3.Zero;
@@ -131,7 +132,7 @@ public sealed class BspCollision
         {
             var d1 = Vector3.Dot(planeNormal, start) - dist;
             var d2 = Vector3.Dot(planeNormal, end) - dist;
-            if (d1 > -Epsilon && d2 > -Epsilon)
+            if (d1 > outside && d2 > outside)
                 return false;
             if (d1 > -Epsilon)
                 startsInside = false;
