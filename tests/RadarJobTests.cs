@@ -138,7 +138,7 @@ public class RadarJobTests
     }
 
     [Fact]
-    public void LayersShowEachFloorAndDimAllButTheTop()
+    public void EachLayerShowsItsFloorAndDimsTheOther()
     {
         var (code, _, _, game) = Radar(RadarMaps.Layers());
         Assert.Equal(0, code);
@@ -150,12 +150,18 @@ public class RadarJobTests
         Assert.Equal((10000, 128), (layers.GetProperty("layer1").GetProperty("AltitudeMax").GetInt32(), layers.GetProperty("layer1").GetProperty("AltitudeMin").GetInt32()));
         Assert.Equal("lambda/radar/de_test_layer1", layers.GetProperty("layer1").GetProperty("Material").GetString());
 
-        // Without the divider both floors show at full colour; with it the lower (west) one is dimmed.
-        var layered = Png(Materials(game, "de_test.png"));
+        // Without the divider both floors show at full colour. With it, each layer's radar shows its
+        // own floor as that does and dims the other: layer 0 the lower (west), layer 1 the upper.
+        var lower = Png(Materials(game, "de_test.png"));
+        var upper = Png(Materials(game, "de_test_layer1.png"));
         var single = Png(Materials(Radar(new VmfBuilder().Box(-512, -512, -16, 0, 512, 0, "tar_layout").Box(0, -512, 240, 512, 512, 256, "tar_layout")).Game, "de_test.png"));
-        Assert.Equal(255, Pixel(layered, 40, 64)[3]);
-        Assert.True(Pixel(layered, 40, 64)[0] < Pixel(single, 40, 64)[0] - 10);
-        Assert.Equal(Pixel(single, 90, 64), Pixel(layered, 90, 64));
+        Assert.Equal((255, 255), (Pixel(lower, 90, 64)[3], Pixel(upper, 40, 64)[3]));
+        Assert.Equal(Pixel(single, 40, 64), Pixel(lower, 40, 64));
+        Assert.True(Pixel(lower, 90, 64)[0] < Pixel(single, 90, 64)[0] - 10);
+        Assert.Equal(Pixel(single, 90, 64), Pixel(upper, 90, 64));
+        Assert.True(Pixel(upper, 40, 64)[0] < Pixel(single, 40, 64)[0] - 10);
+        Assert.All(["de_test_layer1.vtf", "de_test_layer1_radar.dds"], f => Assert.True(File.Exists(Materials(game, f))));
+        Assert.Contains("\"$basetexture\" \"lambda/radar/de_test_layer1\"", File.ReadAllText(Materials(game, "de_test_layer1.vmt")));
     }
 
     [Fact]

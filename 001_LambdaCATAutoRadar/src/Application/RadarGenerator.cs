@@ -95,19 +95,24 @@ internal sealed class RadarGenerator
 
         if (!_options.OnlyMasks)
         {
-            if (config.WritePng)
+            for (var i = 0; i < output.Layers.Count; i++)
             {
-                output.Final.WritePng(Path.Combine(materialsRoot, mapName + "_radar.png"));
-            }
+                // Layer 0 keeps the map's own names; layer i writes "{map}_layer{i}" in their place.
+                var layerName = LayerMaterialName(mapName, i);
+                if (config.WritePng)
+                {
+                    output.Layers[i].WritePng(Path.Combine(materialsRoot, layerName + "_radar.png"));
+                }
 
-            if (config.WriteDds)
-            {
-                output.Final.WriteDds(Path.Combine(materialsRoot, mapName + "_radar.dds"));
-            }
+                if (config.WriteDds)
+                {
+                    output.Layers[i].WriteDds(Path.Combine(materialsRoot, layerName + "_radar.dds"));
+                }
 
-            if (config.WriteVtf)
-            {
-                VtfWriter.Write(Path.Combine(materialsRoot, mapName + ".vtf"), output.Final, ImageFormat.Dxt5);
+                if (config.WriteVtf)
+                {
+                    VtfWriter.Write(Path.Combine(materialsRoot, layerName + ".vtf"), output.Layers[i], ImageFormat.Dxt5);
+                }
             }
 
             if (config.WriteTxt)
@@ -181,7 +186,7 @@ internal sealed class RadarGenerator
         // with a "_layerN" material suffix, e.g. index 2 gives "layer2" and "{map}_layer2".
         var layerText = string.Join("," + Environment.NewLine,
             config.Layers.Select((l, i) =>
-                $"\t\t\"{(i == 0 ? "default" : $"layer{i}")}\": {{ \"Material\": \"lambda/radar/{(i == 0 ? mapName : $"{mapName}_layer{i}")}\", \"AltitudeMax\": {l.Max.ToString(CultureInfo.InvariantCulture)}, \"AltitudeMin\": {l.Min.ToString(CultureInfo.InvariantCulture)} }}"));
+                $"\t\t\"{(i == 0 ? "default" : $"layer{i}")}\": {{ \"Material\": \"lambda/radar/{LayerMaterialName(mapName, i)}\", \"AltitudeMax\": {l.Max.ToString(CultureInfo.InvariantCulture)}, \"AltitudeMin\": {l.Min.ToString(CultureInfo.InvariantCulture)} }}"));
 
         var json = "{" + Environment.NewLine +
                    "\t\"Material\": \"lambda/radar/" + mapName + "\"," + Environment.NewLine +
@@ -193,10 +198,16 @@ internal sealed class RadarGenerator
                    "}" + Environment.NewLine;
 
         File.WriteAllText(jsonPath, json);
-        // Writing the json file also always writes the plain map material, so both files come from
-        // the same config switch.
+        // Writing the json file also always writes every layer's material, the plain map material
+        // first, so the json and the materials it names come from the same config switch.
         WriteOverviewVmt(vmtPath, mapName);
+        for (var i = 1; i < config.Layers.Count; i++)
+        {
+            WriteOverviewVmt(Path.Combine(Path.GetDirectoryName(vmtPath)!, LayerMaterialName(mapName, i) + ".vmt"), LayerMaterialName(mapName, i));
+        }
     }
+
+    private static string LayerMaterialName(string mapName, int layer) => layer == 0 ? mapName : $"{mapName}_layer{layer}";
 
     private static void WriteOverviewVmt(string path, string mapName)
     {

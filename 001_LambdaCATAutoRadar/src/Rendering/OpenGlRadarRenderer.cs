@@ -129,7 +129,7 @@ internal sealed class OpenGlRadarRenderer : IDisposable
 			RenderConfig(new RadarLayer(Min: -10000f, Max: 10000f), null);
 		}
 
-		GlFrameBuffer? radar = null;
+		List<RadarImage> images = [];
 		var index = 0;
 		foreach (RadarLayer active in _config.Layers)
 		{
@@ -185,26 +185,23 @@ internal sealed class OpenGlRadarRenderer : IDisposable
 			_generic.BindColor(1);
 			_finalShader.SetInt("tex_layer", 1);
 			_screenQuad.Draw();
-			// Every pass overwrites _generic1, so the returned image holds only the final stage of
-			// the last layer in the list.
-			radar = _generic1;
+			// The next layer's passes overwrite _generic1, so its final stage is read back now.
+			images.Add(ReadFramebuffer(Resolve(_generic1).Framebuffer, _width, _height));
 			index += 1;
 		}
 
-		// Null only when the config has no layers.
-		if (radar == null)
+		// Empty only when the config has no layers.
+		if (images.Count == 0)
 		{
 			throw new InvalidOperationException("No radar layers were rendered.");
 		}
-		radar = Resolve(radar);
-		RadarImage image = ReadFramebuffer(radar.Framebuffer, _width, _height);
 		RadarImage playspace = ReadMask(_maskPlayspace);
 		RadarImage objectives = ReadMask(_maskObjectives);
-		return new RadarRenderOutput(image, playspace, objectives);
+		return new RadarRenderOutput(images, playspace, objectives);
     }
 
 	/// <summary>
-	/// Brings the last stage to output size through the shader the sampling names: FXAA at 1x,
+	/// Brings a layer's final stage to output size through the shader the sampling names: FXAA at 1x,
 	/// the MSAA shader scaling a supersampled image down; with no antialiasing it is kept as it is.
 	/// </summary>
 	private GlFrameBuffer Resolve(GlFrameBuffer stage)
