@@ -40,6 +40,7 @@ internal sealed class OpenGlRadarRenderer : IDisposable
 	private readonly GlMaskBuffer _maskBuyzone;
 	private readonly GlFrameBuffer _generic;
 	private readonly GlFrameBuffer _generic1;
+	private readonly GlFrameBuffer _resolved;
 	private readonly GlTexture _gradient;
 	private readonly GlTexture _background;
 	private readonly GlTexture _modulate;
@@ -97,6 +98,7 @@ internal sealed class OpenGlRadarRenderer : IDisposable
         _maskBuyzone = new GlMaskBuffer(scaledWidth, scaledHeight);
         _generic = new GlFrameBuffer(scaledWidth, scaledHeight);
         _generic1 = new GlFrameBuffer(scaledWidth, scaledHeight);
+        _resolved = new GlFrameBuffer(width, height);
         _gradient = GlTexture.Load(config.GradientTexture, files, true);
         _background = GlTexture.Load(config.BackgroundTexture, files, true);
         _modulate = GlTexture.Load("textures/modulate.png", files, false);
@@ -203,6 +205,7 @@ internal sealed class OpenGlRadarRenderer : IDisposable
 	/// <summary>
 	/// Brings a layer's final stage to output size through the shader the sampling names: FXAA at 1x,
 	/// the MSAA shader scaling a supersampled image down; with no antialiasing it is kept as it is.
+	/// Each layer is read back before the next one is resolved, so one output target serves them all.
 	/// </summary>
 	private GlFrameBuffer Resolve(GlFrameBuffer stage)
 	{
@@ -217,15 +220,14 @@ internal sealed class OpenGlRadarRenderer : IDisposable
 			return stage;
 		}
 
-		GlFrameBuffer output = new(_width, _height);
-		output.Bind();
+		_resolved.Bind();
 		ClearColor(0f, 0f, 0f, 0f);
 		shader.Use();
 		stage.BindColor(0);
 		shader.SetInt("tex_layer", 0);
 		shader.SetInt("mssascale", _sampleScale);
 		_screenQuad.Draw();
-		return output;
+		return _resolved;
 	}
 
 	private void RenderConfig(RadarLayer layer, GlFrameBuffer? drawTarget)
