@@ -1,5 +1,7 @@
+using System.Globalization;
 using System.Numerics;
 using System.Text.Json;
+using Lambda.FenmeLix.NavMeshGenerator;
 
 namespace Lambda.Tests;
 
@@ -150,6 +152,29 @@ public class NavGeneratorTests
         Assert.Equal(2, noFloor.Code);
         Assert.Contains("No walkable areas found", noFloor.Err);
         Assert.False(File.Exists(Path.Combine(dir, "nofloor.nav")));
+    }
+
+    [Fact]
+    public void EntityNumbersReadTheSameInEveryCulture()
+    {
+        var map = NavMaps.Room(spawns: false)
+            .Entity("classname", "info_player_terrorist", "origin", "-256.5 0.5 1.5")
+            .Entity("classname", "prop_physics", "model", "models/props/box.mdl", "origin", "300.5 -300.5 0.25", "angles", "0 45.5 0")
+            .Write(Path.Combine(Run.TempDir(), "fractions.bsp"));
+        var culture = CultureInfo.CurrentCulture;
+        try
+        {
+            // A decimal comma, and a dot that groups thousands.
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            var bsp = BspFile.Load(map);
+            Assert.Equal(new Vector3(-256.5f, 0.5f, 1.5f), bsp.GetEntityOrigins().Single(e => e.Classname == "info_player_terrorist").Origin);
+            var prop = bsp.GetEntityProps().Single();
+            Assert.Equal((new Vector3(300.5f, -300.5f, 0.25f), new Vector3(0, 45.5f, 0)), (prop.Origin, prop.Angles));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]

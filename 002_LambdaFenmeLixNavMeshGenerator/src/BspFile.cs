@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Numerics;
 
@@ -617,9 +618,9 @@ public sealed class BspFile
         if (s is null) return Vector3.Zero;
         var parts = s.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         return parts.Length == 3
-            && float.TryParse(parts[0], out var x)
-            && float.TryParse(parts[1], out var y)
-            && float.TryParse(parts[2], out var z)
+            && float.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var x)
+            && float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var y)
+            && float.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out var z)
             ? new Vector3(x, y, z) : Vector3.Zero;
     }
 
@@ -640,8 +641,9 @@ public sealed class BspFile
                 else if (key == "origin")
                 {
                     var parts = val.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                    if (parts.Length == 3 && float.TryParse(parts[0], out var x)
-                        && float.TryParse(parts[1], out var y) && float.TryParse(parts[2], out var z))
+                    if (parts.Length == 3 && float.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var x)
+                        && float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var y)
+                        && float.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out var z))
                         origin = new Vector3(x, y, z);
                 }
             }
