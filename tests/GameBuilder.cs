@@ -78,25 +78,36 @@ public static class GameBuilder
             }
     });
 
-    /// <summary>One body part, model, LOD, mesh, strip group and strip holding the box's 36 indices.</summary>
-    public static byte[] Vtx() => Bytes(w =>
+    /// <summary>
+    /// The box's faces split evenly over body parts, each with one model, LOD, mesh, strip group
+    /// and strip; a strip group numbers its vertices from 0, as its own mesh does.
+    /// </summary>
+    public static byte[] Vtx(int parts = 1) => Bytes(w =>
     {
         w.Write(7); w.Write(24); w.Write((ushort)53); w.Write((ushort)9); w.Write(3); w.Write(0); w.Write(1); w.Write(0);
-        w.Write(1); w.Write(36);
-        w.Write(1); w.Write(8);            // body part at 36: its model follows
-        w.Write(1); w.Write(8);            // model at 44: its LOD follows
-        w.Write(1); w.Write(12); w.Write(0f); // LOD at 52: its mesh follows
-        w.Write(1); w.Write(9); w.Write((byte)0); // mesh at 64: its strip group follows
-        // Strip group at 73: 24 vertices at +25, 36 indices at +241, one strip at +313.
-        w.Write(24); w.Write(25); w.Write(36); w.Write(241); w.Write(1); w.Write(313); w.Write((byte)0);
-        for (var v = 0; v < 24; v++)
+        w.Write(parts); w.Write(36);
+        int faces = 6 / parts, vertices = faces * 4, indices = faces * 6;
+        int block = 29 + 25 + 9 * vertices + 2 * indices + 27;
+        for (var p = 0; p < parts; p++)
         {
-            w.Write(new byte[4]); w.Write((ushort)v); w.Write(new byte[3]);
+            w.Write(1); w.Write(8 * (parts - p) + block * p); // body part p: its model is block p
         }
-        for (var f = 0; f < 6; f++)
-            foreach (var i in new[] { 0, 1, 2, 0, 2, 3 })
-                w.Write((ushort)(f * 4 + i));
-        w.Write(36); w.Write(0); w.Write(24); w.Write(0); w.Write(new byte[11]);
+        for (var p = 0; p < parts; p++)
+        {
+            w.Write(1); w.Write(8);            // model: its LOD follows
+            w.Write(1); w.Write(12); w.Write(0f); // LOD: its mesh follows
+            w.Write(1); w.Write(9); w.Write((byte)0); // mesh: its strip group follows
+            // Strip group: its vertices, indices and one strip follow.
+            w.Write(vertices); w.Write(25); w.Write(indices); w.Write(25 + 9 * vertices); w.Write(1); w.Write(25 + 9 * vertices + 2 * indices); w.Write((byte)0);
+            for (var v = 0; v < vertices; v++)
+            {
+                w.Write(new byte[4]); w.Write((ushort)v); w.Write(new byte[3]);
+            }
+            for (var f = 0; f < faces; f++)
+                foreach (var i in new[] { 0, 1, 2, 0, 2, 3 })
+                    w.Write((ushort)(f * 4 + i));
+            w.Write(indices); w.Write(0); w.Write(vertices); w.Write(0); w.Write(new byte[11]);
+        }
     });
 
     /// <summary>A version 2 VPK: each file's data is kept after the tree or in archive 000, its first bytes preloaded.</summary>

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Lambda.CAT.AutoRadar.Models;
 using Lambda.CAT.AutoRadar.Rendering;
 using StbImageSharp;
 using static Lambda.Tests.RadarTests;
@@ -175,20 +176,21 @@ public class RadarJobTests
     }
 
     [Theory]
-    [InlineData("0")]
-    [InlineData("1")]
-    [InlineData("2")]
-    [InlineData("3")]
-    public void EverySamplingShowsTheWholeMap(string ssaam)
+    [InlineData("0", 64)]
+    [InlineData("1", 64)]
+    [InlineData("2", 1024)] // 16 samples a pixel still fit the GL limits at the default size
+    [InlineData("3", 64)]
+    public void EverySamplingShowsTheWholeMap(string ssaam, int size)
     {
-        var (code, _, _, game) = Radar(RadarMaps.Layout().Entity("classname", "tar_config", "ssaam", ssaam), "-w", "64", "-h", "64");
+        var (code, _, _, game) = Radar(RadarMaps.Layout().Entity("classname", "tar_config", "ssaam", ssaam), "-w", $"{size}", "-h", $"{size}");
         Assert.Equal(0, code);
         var image = Png(Materials(game, "de_test.png"));
-        Assert.Equal((64, 64), (image.Width, image.Height));
-        Assert.True(Pixel(image, 47, 17)[0] > 200);     // the raised block, north-east
-        Assert.InRange(Pixel(image, 20, 45)[0], 30, 90); // the floor, south-west
-        Assert.Equal(0, Pixel(image, 1, 1)[3]);         // the margin
-        Assert.Equal(0, Pixel(image, 62, 62)[3]);
+        var s = size / 64;
+        Assert.Equal((size, size), (image.Width, image.Height));
+        Assert.True(Pixel(image, 47 * s, 17 * s)[0] > 200);     // the raised block, north-east
+        Assert.InRange(Pixel(image, 20 * s, 45 * s)[0], 30, 90); // the floor, south-west
+        Assert.Equal(0, Pixel(image, 1 * s, 1 * s)[3]);         // the margin
+        Assert.Equal(0, Pixel(image, 62 * s, 62 * s)[3]);
     }
 
     [Fact]
@@ -214,6 +216,15 @@ public class RadarJobTests
         Assert.True(Pixel(image, 38, 94)[0] > floor + 20);   // (-255, -305): in the diamond only
         Assert.True(Pixel(image, 34, 94)[0] > floor + 20);   // (-295, -305): the middle
         Assert.InRange(Pixel(image, 37, 90)[0], floor - 15, floor);   // (-265, -265): in the unturned box only
+    }
+
+    [Fact]
+    public void ModelVerticesRunOnAcrossBodyParts()
+    {
+        // The box's faces split over two body parts index the same 24 vertices as in one part.
+        var whole = VtxFile.ReadVertexSequence(new MemoryStream(GameBuilder.Vtx()));
+        Assert.Equal(23, whole.Max());
+        Assert.Equal(whole, VtxFile.ReadVertexSequence(new MemoryStream(GameBuilder.Vtx(2))));
     }
 
     [Fact]

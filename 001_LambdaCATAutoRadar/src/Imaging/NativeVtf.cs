@@ -41,6 +41,9 @@ internal static class NativeVtf
 	private static extern nint vlImageGetData(uint frame, uint face, uint slice, uint mip);
 
 	[DllImport("VTFLib.dll", CallingConvention = CallingConvention.Cdecl)]
+	private static extern bool vlImageConvertFromRGBA8888(byte[] source, nint destination, uint width, uint height, int format);
+
+	[DllImport("VTFLib.dll", CallingConvention = CallingConvention.Cdecl)]
 	private static extern bool vlImageGenerateAllMipmaps(int mipmapFilter, int sharpenFilter);
 
 	[DllImport("VTFLib.dll", CallingConvention = CallingConvention.Cdecl)]
@@ -65,18 +68,18 @@ internal static class NativeVtf
 			uint image = 0;
 			if (!vlCreateImage(ref image) || !vlBindImage(image))
 				throw new InvalidOperationException(GetLastError());
-			// One frame, face and slice, with thumbnail and mipmaps enabled; format 0 is passed
-			// rather than the format argument.
-			if (!vlImageCreate((uint)width, (uint)height, 1, 1, 1, 0, true, true, false))
+			// One frame, face and slice in the requested format, with thumbnail and mipmaps enabled.
+			if (!vlImageCreate((uint)width, (uint)height, 1, 1, 1, (int)format, true, true, false))
 				throw new InvalidOperationException(GetLastError());
 			// Existing flags are kept and clamping on S and T is added on top.
 			vlImageSetFlags(vlImageGetFlags() | VtfWriter.RadarTextureFlags);
 			nint data = vlImageGetData(0, 0, 0, 0);
-			// rgba must hold at least width * height * 4 bytes for the top mip, or the copy writes
-			// past or short of the native buffer.
-			Marshal.Copy(rgba, 0, data, rgba.Length);
-			// Mipmaps and thumbnail are built from the copied pixels, so they must come after the
-			// copy.
+			// rgba must hold width * height * 4 bytes; the top mip is encoded from it in the
+			// image's format.
+			if (!vlImageConvertFromRGBA8888(rgba, data, (uint)width, (uint)height, (int)format))
+				throw new InvalidOperationException(GetLastError());
+			// Mipmaps and thumbnail are built from the top mip, so they must come after it is
+			// written.
 			vlImageGenerateAllMipmaps(0, 0);
 			vlImageGenerateThumbnail();
 			if (!vlImageSave(path))

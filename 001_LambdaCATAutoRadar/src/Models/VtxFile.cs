@@ -26,6 +26,9 @@ internal static class VtxFile
 		List<ushort> sequence = [];
 		stream.Position = start + bodyPartOffset;
 		long bodyPartBase = stream.Position;
+		// Strip group vertex numbers are local; vertexBase shifts them by all earlier strip groups'
+		// vertex counts, across body parts, so they index the whole model's vertex list.
+		int vertexBase = 0;
 		for (int bodyPart = 0; bodyPart < bodyPartCount; bodyPart++)
 		{
 			stream.Position = bodyPartBase + bodyPart * 8;
@@ -34,9 +37,6 @@ internal static class VtxFile
 			// Each offset is relative to the start of the record holding it, hence stepping back
 			// over the bytes just read.
 			long modelBase = stream.Position - 8 + modelOffset;
-			// Strip group vertex numbers are local; vertexBase shifts them by all earlier strip
-			// groups' vertex counts in this body part so they index the whole model's vertex list.
-			int vertexBase = 0;
 			for (int model = 0; model < modelCount; model++)
 			{
 				stream.Position = modelBase + model * 8;

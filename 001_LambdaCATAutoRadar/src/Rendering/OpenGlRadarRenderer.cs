@@ -55,12 +55,12 @@ internal sealed class OpenGlRadarRenderer : IDisposable
 		_vmf = vmf;
 		_config = config;
 		_files = files;
-		// Every offscreen buffer is this many times wider and taller. Msaa16x therefore makes each
-		// buffer 256 times the pixel count.
+		// Every offscreen buffer is this many times wider and taller, so each output pixel holds
+		// the mode's sample count: Msaa16x makes each buffer 16 times the pixel count.
 		_sampleScale = config.Sampling switch
 		{
-			SamplingMode.Msaa4x => 4,
-			SamplingMode.Msaa16x => 16,
+			SamplingMode.Msaa4x => 2,
+			SamplingMode.Msaa16x => 4,
 			_ => 1
 		};
 

@@ -45,9 +45,9 @@ internal sealed class VpkArchive
                     // their offset; skipping them puts the reader on the next file name.
                     entry = entry with { PreloadOffset = (uint)directory.Position };
                     if (entry.PreloadBytes > 0) directory.Position += entry.PreloadBytes;
-                    // A directory of " " or empty would give a leading slash, which is trimmed.
-                    // Keys are lowercased, and lookups also ignore case.
-                    string path = $"{directoryName}/{fileName}.{extension}".TrimStart('/').ToLowerInvariant();
+                    // The root directory, stored as " ", or an empty one would give a leading space
+                    // and slash, which are trimmed. Keys are lowercased, and lookups also ignore case.
+                    string path = $"{directoryName}/{fileName}.{extension}".TrimStart(' ', '/').ToLowerInvariant();
                     _entries[path] = entry;
                 }
             }

@@ -70,9 +70,9 @@ internal sealed class Solid
             if (Math.Abs(side.Plane.Normal.Z) < 0.35f)
                 continue;
 
-            // Side planes are in brush-local space while Vertices already include Origin, so this
-            // match only holds when Origin is zero.
-            var coplanar = Vertices.Where(v => Math.Abs(side.Plane.Distance(v)) < 0.75f).DistinctBy(v => v.RoundKey()).ToList();
+            // Side planes are in brush-local space while Vertices include Origin, so it is taken
+            // off before the match.
+            var coplanar = Vertices.Where(v => Math.Abs(side.Plane.Distance(v - Origin)) < 0.75f).DistinctBy(v => v.RoundKey()).ToList();
             if (coplanar.Count >= 3)
                 yield return OrderPolygon(coplanar.Select(v => new Vec2(v.X, v.Y)).ToList());
         }
