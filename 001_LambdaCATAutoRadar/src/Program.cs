@@ -6,8 +6,6 @@ namespace Lambda.CAT.AutoRadar;
 
 internal static class Program
 {
-    private const string Version = "1.1.0";
-
     private static int Main(string[] args)
     {
         // Invariant culture keeps number parsing and formatting independent of the machine's

@@ -8,7 +8,7 @@ internal static class ConsoleLog
 {
     public static void Banner()
     {
-        WriteLine("🗺️", "Lambda Content Authroing Tools - Radar Generator", "1.1.0", ConsoleColor.Cyan);
+        WriteLine("🗺️", "Lambda Content Authroing Tools - Radar Generator", ProgramVersion.Value, ConsoleColor.Cyan);
         Console.WriteLine();
     }
 
