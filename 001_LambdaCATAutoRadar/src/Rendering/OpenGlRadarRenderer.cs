@@ -2,7 +2,6 @@ using Lambda.CAT.AutoRadar.Application;
 using Lambda.CAT.AutoRadar.Configuration;
 using Lambda.CAT.AutoRadar.Models;
 using Lambda.CAT.AutoRadar.Geometry;
-
 using Lambda.CAT.AutoRadar.Source;
 using Lambda.CAT.AutoRadar.Vmf;
 using OpenTK.Graphics.OpenGL4;
@@ -38,8 +37,8 @@ internal sealed class OpenGlRadarRenderer : IDisposable
 	private readonly GlMaskBuffer _maskPlayspace;
 	private readonly GlMaskBuffer _maskObjectives;
 	private readonly GlMaskBuffer _maskBuyzone;
-	private readonly GlFrameBuffer _generic;
-	private readonly GlFrameBuffer _generic1;
+	private readonly GlFrameBuffer _layerBlend;
+	private readonly GlFrameBuffer _finalStage;
 	private readonly GlFrameBuffer _resolved;
 	private readonly GlTexture _gradient;
 	private readonly GlTexture _background;
@@ -91,35 +90,33 @@ internal sealed class OpenGlRadarRenderer : IDisposable
 
 		int scaledWidth = width * _sampleScale;
 		int scaledHeight = height * _sampleScale;
-        _gbuffer = new GlGBuffer(scaledWidth, scaledHeight);
-        _gbufferClean = new GlGBuffer(scaledWidth, scaledHeight);
-        _maskPlayspace = new GlMaskBuffer(scaledWidth, scaledHeight);
-        _maskObjectives = new GlMaskBuffer(scaledWidth, scaledHeight);
-        _maskBuyzone = new GlMaskBuffer(scaledWidth, scaledHeight);
-        _generic = new GlFrameBuffer(scaledWidth, scaledHeight);
-        _generic1 = new GlFrameBuffer(scaledWidth, scaledHeight);
-        _resolved = new GlFrameBuffer(width, height);
-        _gradient = GlTexture.Load(config.GradientTexture, files, true);
-        _background = GlTexture.Load(config.BackgroundTexture, files, true);
-        _modulate = GlTexture.Load("textures/modulate.png", files, false);
-        _ssaoRotations = GlTexture.CreateSsaoRotations();
-        _ssaoSamples = Ssao.CreateSamples(256);
-			_screenQuad = GlMesh.ScreenQuad();
+		_gbuffer = new GlGBuffer(scaledWidth, scaledHeight);
+		_gbufferClean = new GlGBuffer(scaledWidth, scaledHeight);
+		_maskPlayspace = new GlMaskBuffer(scaledWidth, scaledHeight);
+		_maskObjectives = new GlMaskBuffer(scaledWidth, scaledHeight);
+		_maskBuyzone = new GlMaskBuffer(scaledWidth, scaledHeight);
+		_layerBlend = new GlFrameBuffer(scaledWidth, scaledHeight);
+		_finalStage = new GlFrameBuffer(scaledWidth, scaledHeight);
+		_resolved = new GlFrameBuffer(width, height);
+		_gradient = GlTexture.Load(config.GradientTexture, files, true);
+		_background = GlTexture.Load(config.BackgroundTexture, files, true);
+		_modulate = GlTexture.Load("textures/modulate.png", files, false);
+		_ssaoRotations = GlTexture.CreateSsaoRotations();
+		_ssaoSamples = Ssao.CreateSamples(256);
+		_screenQuad = GlMesh.ScreenQuad();
 
-			_worldMeshes = BuildMeshes(vmf, files);
-    }
+		_worldMeshes = BuildMeshes(vmf, files);
+	}
 
-    public RadarRenderOutput Render()
-    {
+	public RadarRenderOutput Render()
+	{
 		List<GlFrameBuffer> layerFramebuffers = [];
-		var layerID = 0;
 		foreach (RadarLayer layer in _config.Layers)
 		{
 			// Each layer target is supersampled like the buffers RenderConfig draws from.
 			GlFrameBuffer framebuffer = new(_width * _sampleScale, _height * _sampleScale);
 			RenderConfig(layer, framebuffer);
 			layerFramebuffers.Add(framebuffer);
-			layerID += 1;
 		}
 
 		if (_config.Layers.Count > 1)
@@ -135,7 +132,7 @@ internal sealed class OpenGlRadarRenderer : IDisposable
 		var index = 0;
 		foreach (RadarLayer active in _config.Layers)
 		{
-			_generic.Bind();
+			_layerBlend.Bind();
 			ClearColor(0f, 0f, 0f, 0f);
 			_blendShader.Use();
 			_blendShader.SetInt("tex_layer", 1);
@@ -176,7 +173,7 @@ internal sealed class OpenGlRadarRenderer : IDisposable
 			layerFramebuffers[index].BindHeight(0);
 			_screenQuad.Draw();
 
-			_generic1.Bind();
+			_finalStage.Bind();
 			ClearColor(0f, 0f, 0f, 0f);
 			_finalShader.Use();
 			_finalShader.SetFloat("blend_outline", _config.Outline ? 1f : 0f);
@@ -184,11 +181,11 @@ internal sealed class OpenGlRadarRenderer : IDisposable
 			_finalShader.SetInt("outline_width", _config.OutlineWidth * _sampleScale);
 			_background.Bind(0);
 			_finalShader.SetInt("tex_background", 0);
-			_generic.BindColor(1);
+			_layerBlend.BindColor(1);
 			_finalShader.SetInt("tex_layer", 1);
 			_screenQuad.Draw();
-			// The next layer's passes overwrite _generic1, so its final stage is read back now.
-			images.Add(ReadFramebuffer(Resolve(_generic1).Framebuffer, _width, _height));
+			// The next layer's passes overwrite _finalStage, so this layer's image is read back now.
+			images.Add(ReadFramebuffer(Resolve(_finalStage).Framebuffer, _width, _height));
 			index += 1;
 		}
 
@@ -200,7 +197,7 @@ internal sealed class OpenGlRadarRenderer : IDisposable
 		RadarImage playspace = ReadMask(_maskPlayspace);
 		RadarImage objectives = ReadMask(_maskObjectives);
 		return new RadarRenderOutput(images, playspace, objectives);
-    }
+	}
 
 	/// <summary>
 	/// Brings a layer's final stage to output size through the shader the sampling names: FXAA at 1x,
@@ -393,8 +390,8 @@ internal sealed class OpenGlRadarRenderer : IDisposable
 		}
 	}
 
-    private static List<GlMesh> BuildMeshes(VmfDocument vmf, SourceFileSystem files)
-    {
+	private static List<GlMesh> BuildMeshes(VmfDocument vmf, SourceFileSystem files)
+	{
 		List<GlMesh> meshes = [];
 		foreach (Solid solid in vmf.Solids)
 		{
@@ -412,7 +409,7 @@ internal sealed class OpenGlRadarRenderer : IDisposable
 		AddModelMeshes(meshes, vmf, files);
 
 		return meshes;
-    }
+	}
 
 	private static void AddMesh(List<GlMesh> meshes, Solid solid, string? classname, VmfDocument vmf)
 	{
@@ -643,8 +640,8 @@ internal sealed class OpenGlRadarRenderer : IDisposable
 		GL.Clear(ClearBufferMask.ColorBufferBit | ClearBufferMask.DepthBufferBit);
 	}
 
-    public void Dispose()
-    {
+	public void Dispose()
+	{
 		// Only meshes and the window are released here. Destroying the window ends the context,
 		// along with the GL objects it owns.
 		foreach (GlMesh mesh in _worldMeshes)
@@ -652,5 +649,5 @@ internal sealed class OpenGlRadarRenderer : IDisposable
 			mesh.Dispose();
 		}
 		_window.Dispose();
-    }
+	}
 }
