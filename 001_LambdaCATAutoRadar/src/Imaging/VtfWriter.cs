@@ -50,7 +50,7 @@ internal static class VtfWriter
 		writer.Write(0f);
 		writer.Write(new byte[4]);
 		writer.Write(0.5f);
-		writer.Write(0);
+		writer.Write((int)ImageFormat.Rgba8888);
 		writer.Write((byte)1);
 		// No low-resolution thumbnail (format -1, 0 x 0), so the pixels follow the header.
 		writer.Write(-1);

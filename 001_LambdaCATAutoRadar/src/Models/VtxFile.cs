@@ -67,15 +67,15 @@ internal static class VtxFile
 						// Strip group headers are 25 bytes: six int32 fields and one flag byte.
 						stream.Position = stripGroupBase + stripGroup * 25;
 						long stripGroupStart = stream.Position;
-						int vertexHeaderCount = reader.ReadInt32();
+						int stripGroupVertexCount = reader.ReadInt32();
 						int vertexOffset = reader.ReadInt32();
-						int indexHeaderCount = reader.ReadInt32();
+						int stripGroupIndexCount = reader.ReadInt32();
 						int indexOffset = reader.ReadInt32();
 						int stripHeaderCount = reader.ReadInt32();
 						int stripHeaderOffset = reader.ReadInt32();
 						_ = reader.ReadByte();
-						ushort[] stripGroupVertexIndices = ReadVertexTable(reader, stripGroupStart + vertexOffset, vertexHeaderCount);
-						ushort[] indexTable = ReadIndices(reader, stripGroupStart + indexOffset, indexHeaderCount);
+						ushort[] stripGroupVertexIndices = ReadVertexTable(reader, stripGroupStart + vertexOffset, stripGroupVertexCount);
+						ushort[] indexTable = ReadIndices(reader, stripGroupStart + indexOffset, stripGroupIndexCount);
 						stream.Position = stripGroupStart + stripHeaderOffset;
 						long stripHeaderBase = stream.Position;
 						for (int strip = 0; strip < stripHeaderCount; strip++)
@@ -99,7 +99,7 @@ internal static class VtxFile
 								sequence.Add((ushort)(stripGroupVertex + vertexBase));
 							}
 						}
-						vertexBase += vertexHeaderCount;
+						vertexBase += stripGroupVertexCount;
 					}
 				}
 			}
