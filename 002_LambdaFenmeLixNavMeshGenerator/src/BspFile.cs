@@ -365,7 +365,7 @@ public sealed class BspFile
             return (Array.Empty<Vector3>(), Array.Empty<int>());
 
         int n = disp.SideLength;
-        if (disp.DispVertStart < 0 || (long)disp.DispVertStart + (long)n * n > DispVerts.Length)
+        if (disp.DispVertStart < 0 || disp.DispVertStart + (long)n * n > DispVerts.Length)
             return (Array.Empty<Vector3>(), Array.Empty<int>());
 
         var vertices = new Vector3[n * n];
@@ -512,7 +512,6 @@ public sealed class BspFile
             int id = BitConverter.ToInt32(_raw, idPos);
             if (id == 0x73707270) // "sprp"
             {
-                int flags = BitConverter.ToUInt16(_raw, idPos + 6);
                 dictOffset = BitConverter.ToInt32(_raw, idPos + 8);
                 dictLength = BitConverter.ToInt32(_raw, idPos + 12);
             }

@@ -252,7 +252,7 @@ namespace Lambda.FenmeLix.NavMeshGenerator
 
             // Header is 12 bytes for v1 or 28 for v2, so with a 1000-byte tree the embedded data
             // starts at 1012 or 1028.
-            uint headerEnd = (uint)br.BaseStream.Position + treeSize;
+            uint dataStart = (uint)br.BaseStream.Position + treeSize;
 
             string ReadString()
             {
@@ -294,7 +294,7 @@ namespace Lambda.FenmeLix.NavMeshGenerator
                         // A single space as the directory means the file sits at the archive root.
                         var relativePath = path == " " ? $"{name}.{ext}" : $"{path}/{name}.{ext}";
                         // The first VPK to index a path wins; later duplicates are ignored.
-                        _vpkFiles.TryAdd(relativePath, new VpkEntry(dirVpkPath, archive, offset, length, preloadData, headerEnd));
+                        _vpkFiles.TryAdd(relativePath, new VpkEntry(dirVpkPath, archive, offset, length, preloadData, dataStart));
                     }
                 }
             }

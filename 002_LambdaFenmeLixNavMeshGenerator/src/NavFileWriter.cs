@@ -72,7 +72,7 @@ namespace Lambda.FenmeLix.NavMeshGenerator
             w.Write((ushort)0);   // no place
 
             // Ladder hook-ups (up, down).
-            for (int d = 0; d < MaxNavTeams; d++)
+            for (int d = 0; d < area.Ladders.Length; d++)
             {
                 var links = area.Ladders[d];
                 w.Write((uint)links.Count);
@@ -80,7 +80,7 @@ namespace Lambda.FenmeLix.NavMeshGenerator
             }
 
             // Earliest occupy time per team.
-            for (int c = 0; c < 2; c++) w.Write(0f);
+            for (int c = 0; c < MaxNavTeams; c++) w.Write(0f);
             // Corner light intensities - default 1.0.
             for (int c = 0; c < 4; c++) w.Write(1.0f);
             w.Write(0u); // no visible areas

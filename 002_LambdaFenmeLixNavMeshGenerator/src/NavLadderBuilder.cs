@@ -68,7 +68,7 @@ public static partial class NavLadderBuilder
             var mx = new Vector3(float.MaxValue);
             for (int i = 0; i < brush.NumSides; i++)
             {
-                var plane = bsp.Planes[(int)bsp.BrushSides[brush.FirstSide + i].PlaneNum];
+                var plane = bsp.Planes[bsp.BrushSides[brush.FirstSide + i].PlaneNum];
                 var n = plane.Normal;
                 var dist = plane.Dist;
                 if (n.X > 0.999f) mx.X = Math.Min(mx.X, dist);
@@ -208,7 +208,7 @@ public static partial class NavLadderBuilder
         // A direction that is open while its opposite is blocked is preferred, since the blocked
         // side is taken as the wall behind the ladder.
         for (int d = 0; d < 4; d++)
-            if (open[d] && !open[((int)Opposite((NavDir)d))]) { best = d; break; }
+            if (open[d] && !open[(int)Opposite((NavDir)d)]) { best = d; break; }
         // If no direction has a blocked opposite, the first open one is used; if none is open
         // there is no ladder.
         if (best < 0)

@@ -16,7 +16,7 @@ public sealed class NavMeshBuilder
     /// Grid point (gx, gy) sits at world (gx * StepSize, gy * StepSize). Every grid-to-world
     /// conversion in this class uses this value, not GenerationStepSize.
     /// </summary>
-    public float StepSize { get; init; } = 25f;
+    public float StepSize { get; init; } = GenerationStepSize;
 
     private readonly BspCollision _world;
     /// <summary>
@@ -171,13 +171,13 @@ public sealed class NavMeshBuilder
                     TryGetSample((nx, ny + 1), z, JumpCrouchHeight, out var southID, out var southZ))
                 {
                     // South-east corner's expected height if the square is planar:
-                    var nwStep = eastZ + southZ - z;
+                    var seExpectedZ = eastZ + southZ - z;
                     // The south-east corner is searched near the planar estimate, not near z, so a
                     // steady slope still finds its fourth corner.
-                    if (TryGetSample((nx + 1, ny + 1), nwStep, JumpCrouchHeight, out var seID, out var seZ) &&
+                    if (TryGetSample((nx + 1, ny + 1), seExpectedZ, JumpCrouchHeight, out var seID, out var seZ) &&
                         GridEdgeIsTraversable(nx, ny, z, nx + 1, ny, eastZ) &&
                         GridEdgeIsTraversable(nx, ny, z, nx, ny + 1, southZ) &&
-                        (MathF.Abs(seZ - nwStep) <= StepHeight || GridEdgeIsTraversable(nx + 1, ny, eastZ, nx + 1, ny + 1, seZ) && GridEdgeIsTraversable(nx, ny + 1, southZ, nx + 1, ny + 1, seZ)))
+                        (MathF.Abs(seZ - seExpectedZ) <= StepHeight || GridEdgeIsTraversable(nx + 1, ny, eastZ, nx + 1, ny + 1, seZ) && GridEdgeIsTraversable(nx, ny + 1, southZ, nx + 1, ny + 1, seZ)))
                     {
                         // Gets or creates the list. One position may gain several cells, one per
                         // stacked floor.

@@ -27,7 +27,7 @@ class Program
         bool writeNav = true;
         bool writeJson = true;
         bool filterSeeds = true;
-        float stepSize = 25f;
+        float stepSize = NavMeshBuilder.GenerationStepSize;
 
         for (int i = 1; i < args.Length; i++)
         {

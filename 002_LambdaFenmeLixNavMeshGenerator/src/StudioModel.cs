@@ -83,8 +83,8 @@ public static class StudioModel
         if (depth > 64 || node < lo || node + 28 > end || !visited.Add(node))
             return;
         // Ledge tree node: the first int is the right-child offset (0 for a leaf).
-        int ledgeOffset = BitConverter.ToInt32(phy, node);
-        if (ledgeOffset == 0)
+        int rightChildOffset = BitConverter.ToInt32(phy, node);
+        if (rightChildOffset == 0)
         {
             // Leaf: the next int is the offset to the ledge.
             int ledge = BitConverter.ToInt32(phy, node + 4);
@@ -94,7 +94,7 @@ public static class StudioModel
         }
         // Node: left child is the immediately following node; right child is the offset.
         WalkLedgeTree(phy, node + 28, lo, end, outTris, visited, depth + 1);
-        WalkLedgeTree(phy, node + ledgeOffset, lo, end, outTris, visited, depth + 1);
+        WalkLedgeTree(phy, node + rightChildOffset, lo, end, outTris, visited, depth + 1);
     }
 
     private static void ParseLedge(byte[] phy, int ledge, int lo, int end,
